@@ -886,6 +886,15 @@ namespace RiftRush
                 for (int i = 0; i < 3; i++)
                     yield return AccessTools.Method(typeof(InputUpdater), "OnAbility" + i);
             }
+
+            /// <summary>
+            /// Skips the game's ability call while the trick panel is open, so a click on a card
+            /// only reaches Request; otherwise the game's call runs.
+            /// </summary>
+            private static bool Prefix()
+            {
+                return live == null || !live.panel;
+            }
         }
 
         [HarmonyPatch(typeof(Player), "OverrideInputWithNetworkInput")]
