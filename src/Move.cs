@@ -5,7 +5,6 @@
 using BepInEx;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
 using HarmonyLib;
 
 namespace RiftRush

@@ -8,7 +8,6 @@
  */
 using System;
 using BepInEx;
-using BepInEx.Configuration;
 using BoplFixedMath;
 using HarmonyLib;
 using UnityEngine;
@@ -48,8 +47,8 @@ namespace RiftRush
         InputPacket previous; bool hasSequence; uint sequence;
         public bool Ready;
         public static void Write(ref InputPacket x, Move move) {
-            // Moves outside Comet..Ready leave the packet untouched.
-            if (move < Move.Comet || move > Move.Ready) return;
+            // Moves outside Comet..Hello leave the packet untouched.
+            if (move < Move.Comet || move > Move.Hello) return;
             x.select = x.ab1 = x.ab2 = x.ab3 = true;
             x.joystickAngle = (byte)(First + (byte)move);
         }
