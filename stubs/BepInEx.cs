@@ -11,8 +11,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPluginAttribute : Attribute
     {
-        public readonly string GUID, Name, Version;
-        public BepInPluginAttribute(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPluginAttribute(string guid, string name, string version) { }
     }
 
     public class BaseUnityPlugin : MonoBehaviour
