@@ -2,11 +2,6 @@
  * Lists the special moves as enum values backed by a byte, so each move's code fits in a single
  * byte.
  */
-using BepInEx;
-using UnityEngine;
-using UnityEngine.InputSystem;
-using HarmonyLib;
-
 namespace RiftRush
 {
     enum Move : byte

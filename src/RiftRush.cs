@@ -7,10 +7,7 @@
  * effects and text hints leave only through the two Arena callbacks.
  */
 using System;
-using BepInEx;
 using BoplFixedMath;
-using HarmonyLib;
-using UnityEngine;
 
 namespace RiftRush
 {
