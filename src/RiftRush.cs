@@ -54,7 +54,7 @@ namespace RiftRush
             // Only offsets 1 to 13 with all four flags set count as moves. Until the team is
             // ready, only 13 (the readiness signal) passes; other move packets fall through and
             // are stored as real input.
-            if (x.select && x.ab1 && x.ab2 && x.ab3 && value > 0 && value <= 13 && (teamReady || value == 13)) {
+            if (x.select && x.ab1 && x.ab2 && x.ab3 && value > 0 && value <= (int)Move.Hello && (teamReady || value == (int)Move.Hello)) {
                 // Replaces the marker fields with the last real input, so the game sees no select
                 // press or strange aim this tick.
                 x.ab1 = previous.ab1; x.ab2 = previous.ab2; x.ab3 = previous.ab3;
@@ -63,7 +63,7 @@ namespace RiftRush
                 // nothing, so each press applies once.
                 if (hasSequence && sequence == x.seqNumber) return Move.None;
                 hasSequence = true; sequence = x.seqNumber;
-                if (value == 13) { Ready = true; return Move.None; }
+                if (value == (int)Move.Hello) { Ready = true; return Move.None; }
                 return (Move)value;
             }
             previous = x; return Move.None;
