@@ -566,7 +566,7 @@ namespace RiftRush
         {
             if (sparks.Count == 48)
                 sparks.RemoveAt(0);
-            sparks.Add(new Spark { @from = from, to = to, born = Time.unscaledTime, move = cmd });
+            sparks.Add(new Spark { from = from, to = to, born = Time.unscaledTime, move = cmd });
         }
 
         /// <summary>
@@ -842,7 +842,7 @@ namespace RiftRush
                 // distances from the ring.
                 for (int j = 0; j < 8; j++)
                 {
-                    float angle = 0.7853982f * j + age * 0.4f;
+                    float angle = Mathf.PI / 4f * j + age * 0.4f;
                     float reach = radius * (j % 2 == 0 ? 1.24f : 1.48f);
                     float dot = scale * (1f - age) * 4f;
                     Box(start.x + Mathf.Cos(angle) * reach - dot, Screen.height - start.y + Mathf.Sin(angle) * reach - dot,
