@@ -315,7 +315,7 @@ namespace RiftRush
         /// instead of moves, for example at 100 and then at 130. After that it sends at most one
         /// queued move per packet, and only while playing and linked; otherwise moves stay queued.
         /// </summary>
-        private void MapLocal(int id, ref InputPacket sample)
+        private void MapLocal(int id, ref InputPacket packet)
         {
             if (session == null || arena == null || !GameLobby.isOnlineGame || GameLobby.isPlayingAReplay || id != localId || !roomOK)
                 return;
@@ -326,15 +326,15 @@ namespace RiftRush
 
             if (!pawn.Keys.Ready)
             {
-                if (sample.seqNumber >= nextHello)
+                if (packet.seqNumber >= nextHello)
                 {
-                    Bindings.Write(ref sample, Move.Hello);
-                    nextHello = sample.seqNumber + 30u;
+                    Bindings.Write(ref packet, Move.Hello);
+                    nextHello = packet.seqNumber + 30u;
                 }
                 return;
             }
             if (playing && arena.Linked() && outgoing.Count > 0)
-                Bindings.Write(ref sample, outgoing.Dequeue());
+                Bindings.Write(ref packet, outgoing.Dequeue());
         }
 
         /// <summary>
