@@ -264,10 +264,9 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         public static readonly Texture2D whiteTexture = new Texture2D(4, 4, TextureFormat.RGBA32, false);
-        private Color32[] pixels;
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
-        public void SetPixels32(Color32[] colors) { pixels = colors; }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) pixels = null; }
+        public void SetPixels32(Color32[] colors) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     /// <summary>
